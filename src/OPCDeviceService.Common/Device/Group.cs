@@ -52,6 +52,12 @@ namespace OPCDeviceService.Device
             get { return channelName; }
             set { channelName = value; }
         }
+        private string handshake;
+        public string Handshake
+        {
+            get { return handshake; }
+            set { handshake = value; }
+        }
         private List<Item> list_item;
         public List<Item> listItems
         {

@@ -25,7 +25,7 @@ namespace OPCDeviceService.Handshake
         public event DeviceActionEventArgs DeviceActionComplete = null;
 
         private Server server;
-        private Group group;
+        private Device.Group group;
 
         public Item[] DeviceItem;
 

@@ -93,6 +93,34 @@ namespace OPCDeviceService
                 throw ex;
             }
         }
+        /// <summary>
+        /// 在OPC服务器上创建组并添加条目
+        /// </summary>
+        public void InitLoad()
+        {
+            try
+            {
+                opcGroup = server.MyServer.OPCGroups.Add(group.Name);
+                opcGroup.UpdateRate = group.UpdateRate;
+                opcGroup.IsSubscribed = group.IsSubscribed;
+                opcGroup.DataChange += new DIOPCGroupEvent_DataChangeEventHandler(opcGroup_DataChange);
+                opcGroup.AsyncReadComplete += new DIOPCGroupEvent_AsyncReadCompleteEventHandler(opcGroup_AsyncReadComplete);
+                opcGroup.AsyncWriteComplete += new DIOPCGroupEvent_AsyncWriteCompleteEventHandler(opcGroup_AsyncWriteComplete);
+                DeviceItem = group.listItems.ToArray();
+                OPCItems = opcGroup.OPCItems;
+                OPCItem = new OPCAutomation.OPCItem[DeviceItem.Length];
+                for (int i = 0; i < DeviceItem.Length; i++)
+                {
+                    OPCItem[i] = OPCItems.AddItem(DeviceItem[i].ItemID, DeviceItem[i].ClientHandle);
+                    DeviceItem[i].ServerHandle = OPCItem[i].ServerHandle;
+                }
+                server.ListOPCGroups.Add(this);
+            }
+            catch (Exception ex)
+            {
+                throw ex;
+            }
+        }
         private void opcGroup_AsyncReadComplete(int TransactionID, int NumItems, ref Array ClientHandles, ref Array ItemValues, ref Array Qualities, ref Array TimeStamps, ref Array Errors)
         {
             try

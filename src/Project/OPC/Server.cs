@@ -41,7 +41,8 @@ namespace OPCDeviceService
 
             try
             {
-                MyServer = (OPCServer)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("28E68F9A-8D75-11D1-8DC3-3C302A000000")));
+                MyServer = new OPCServer();
+                MyServer.ServerShutDown += new DIOPCServerEvent_ServerShutDownEventHandler(ServerShutDown);
                 ListOPCGroups = new List<Group>();
             }
             catch (Exception ex)

@@ -32,7 +32,7 @@ namespace OPCDeviceService.Handshake
         /// <summary>
         /// 所属组
         /// </summary>
-        private Group group;
+        private Device.Group group;
 
         /// <summary>
         /// 设备变量

@@ -1,0 +1,67 @@
+using System;
+using System.Collections.Generic;
+using OPCDeviceService.Handshake;
+using OPCDeviceService.Xml;
+
+namespace OPCDeviceService.Service
+{
+    /// <summary>
+    /// 服务启动：连接OPC服务器，为每个组创建握手，按输入的组名执行动作
+    /// </summary>
+    public class Program
+    {
+        public static int Main(string[] args)
+        {
+            Device.Server settings = ServerConfig.Load(args.Length > 0 ? args[0] : AppDomain.CurrentDomain.BaseDirectory + "Settings.xml");
+            Server server = new Server(settings);
+            server.OPCServerShutDown += new Server.OPCServerShutDownArgs(Reason => Console.WriteLine("OPCServerShutDown " + Reason));
+            if (!server.ReConnectRemoteServer())
+            {
+                Console.WriteLine("Could not connect to the OPC server " + settings.ServerName + " on " + settings.ServerIP);
+                return 1;
+            }
+            Console.WriteLine("ServerState " + server.getServerState());
+
+            Dictionary<string, Action> actions = new Dictionary<string, Action>();
+            List<IDisposable> handshakes = new List<IDisposable>();
+            foreach (Device.Group group in settings.listGroups)
+            {
+                string name = group.Name;
+                Action<object> deviceActionComplete = value => Console.WriteLine(name + " DeviceActionComplete " + value);
+                switch (group.Handshake)
+                {
+                    case "PCRequestHandshake":
+                        PCRequestHandshake pc = new PCRequestHandshake(server, group);
+                        pc.DeviceActionComplete += deviceActionComplete.Invoke;
+                        actions[name] = pc.DeviceAction;
+                        handshakes.Add(pc);
+                        break;
+                    case "PCRequestHandshakeS":
+                        PCRequestHandshakeS pcS = new PCRequestHandshakeS(server, group);
+                        pcS.DeviceActionComplete += deviceActionComplete.Invoke;
+                        actions[name] = pcS.DeviceAction;
+                        handshakes.Add(pcS);
+                        break;
+                }
+            }
+
+            string line;
+            while ((line = Console.ReadLine()) != null)
+            {
+                if (actions.TryGetValue(line.Trim(), out Action action))
+                {
+                    action();
+                }
+                else
+                {
+                    Console.WriteLine("No such group: " + line);
+                }
+            }
+            foreach (IDisposable handshake in handshakes)
+            {
+                handshake.Dispose();
+            }
+            return 0;
+        }
+    }
+}

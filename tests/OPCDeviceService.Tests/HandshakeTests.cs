@@ -1,0 +1,47 @@
+using System.Collections.Concurrent;
+using System.Linq;
+using OPCDeviceService.Handshake;
+using Xunit;
+
+namespace OPCDeviceService.Tests
+{
+    public class HandshakeTests
+    {
+        [Fact]
+        public void PCRequestHandshakeSRunsAWholeCycle()
+        {
+            using (Plc plc = new Plc())
+            {
+                Server server = plc.Connect();
+                BlockingCollection<object> results = new BlockingCollection<object>();
+                using (PCRequestHandshakeS handshake = new PCRequestHandshakeS(server, Plc.Handshake("Lift")))
+                {
+                    handshake.DeviceActionComplete += results.Add;
+                    Plc.Refreshed(server.ListOPCGroups.Single());
+                    handshake.DeviceAction();
+                    plc.AnswerRequest("Lift");
+                    Assert.Equal("0", Plc.Take(results));
+                    plc.WaitFor("Lift.Start", false);
+                }
+            }
+        }
+
+        [Fact]
+        public void GroupWithFewerThanFourItemsAnswersOne()
+        {
+            using (Plc plc = new Plc())
+            {
+                Server server = plc.Connect();
+                BlockingCollection<object> results = new BlockingCollection<object>();
+                PCRequestHandshake handshake = new PCRequestHandshake(server, Plc.Group("Gate", "Start", "Request", "Receive"));
+                handshake.DeviceActionComplete += results.Add;
+                handshake.DeviceAction();
+                PCRequestHandshakeS handshakeS = new PCRequestHandshakeS(server, Plc.Group("Gate", "Start", "Request", "Receive"));
+                handshakeS.DeviceActionComplete += results.Add;
+                handshakeS.DeviceAction();
+                Assert.Equal(new object[] { "1", "1" }, results.ToArray());
+                Assert.Equal("False", plc.Read("Gate.Start"));
+            }
+        }
+    }
+}

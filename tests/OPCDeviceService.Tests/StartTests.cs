@@ -1,0 +1,45 @@
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.IO;
+using OPCDeviceService.Service;
+using Xunit;
+
+namespace OPCDeviceService.Tests
+{
+    public class StartTests
+    {
+        [Fact]
+        public void TypedGroupRunsItsHandshakeAgainstThePlayedPlc()
+        {
+            using (Plc plc = new Plc())
+            {
+                ProcessStartInfo info = new ProcessStartInfo("dotnet") { WorkingDirectory = Path.GetDirectoryName(plc.Folder), RedirectStandardInput = true, RedirectStandardOutput = true };
+                info.ArgumentList.Add(typeof(Program).Assembly.Location);
+                BlockingCollection<string> lines = new BlockingCollection<string>();
+                using (Process program = Process.Start(info))
+                {
+                    program.OutputDataReceived += (sender, e) => { if (e.Data != null) lines.Add(e.Data); };
+                    program.BeginOutputReadLine();
+                    Assert.Equal("ServerState 1", Plc.Take(lines));
+                    program.StandardInput.WriteLine("Door");
+                    plc.AnswerRequest("Door");
+                    Assert.Equal("Door DeviceActionComplete 0", Plc.Take(lines));
+                    program.StandardInput.Close();
+                    Assert.True(program.WaitForExit((int)Plc.Timeout.TotalMilliseconds));
+                    Assert.Equal(0, program.ExitCode);
+                }
+            }
+        }
+
+        [Fact]
+        public void MissingServerEndsWithOne()
+        {
+            using (Plc plc = new Plc())
+            {
+                string settings = Path.Combine(plc.Folder, "missing.xml");
+                File.WriteAllText(settings, File.ReadAllText(Path.Combine(Path.GetDirectoryName(typeof(Program).Assembly.Location), "Settings.xml")).Replace("ServerName=\"PLC\"", "ServerName=\"" + plc.Folder + "-missing\""));
+                Assert.Equal(1, Program.Main(new[] { settings }));
+            }
+        }
+    }
+}
