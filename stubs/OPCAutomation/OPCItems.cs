@@ -2,6 +2,7 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 
 namespace OPCAutomation
 {
@@ -68,10 +69,15 @@ namespace OPCAutomation
         /// <summary>The tag's value; throws when its file cannot be read.</summary>
         internal object Read()
         {
-            string text;
-            lock (server.FileLock)
+            string text = "";
+            for (int tries = 0; text.Length == 0 && tries < 2; tries++)
             {
-                text = File.ReadAllText(Path).Trim();
+                // a shell's `echo True > tag` empties the file a moment before writing it
+                Thread.Sleep(tries * 20);
+                lock (server.FileLock)
+                {
+                    text = File.ReadAllText(Path).Trim();
+                }
             }
             if (bool.TryParse(text, out bool b))
             {
