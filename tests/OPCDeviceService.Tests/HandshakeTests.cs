@@ -27,6 +27,21 @@ namespace OPCDeviceService.Tests
         }
 
         [Fact]
+        public void PCRequestHandshakeARunsAWholeCycle()
+        {
+            using (Plc plc = new Plc())
+            {
+                BlockingCollection<object> results = new BlockingCollection<object>();
+                PCRequestHandshakeA handshake = new PCRequestHandshakeA(plc.Connect(), Plc.Handshake("Belt"));
+                handshake.DeviceActionComplete += results.Add;
+                handshake.DeviceAction();
+                plc.AnswerRequest("Belt");
+                Assert.Equal("0", Plc.Take(results));
+                Assert.Equal("False", plc.Read("Belt.Start"));
+            }
+        }
+
+        [Fact]
         public void GroupWithFewerThanFourItemsAnswersOne()
         {
             using (Plc plc = new Plc())
@@ -39,7 +54,10 @@ namespace OPCDeviceService.Tests
                 PCRequestHandshakeS handshakeS = new PCRequestHandshakeS(server, Plc.Group("Gate", "Start", "Request", "Receive"));
                 handshakeS.DeviceActionComplete += results.Add;
                 handshakeS.DeviceAction();
-                Assert.Equal(new object[] { "1", "1" }, results.ToArray());
+                PCRequestHandshakeA handshakeA = new PCRequestHandshakeA(server, Plc.Group("Gate", "Start", "Request", "Receive"));
+                handshakeA.DeviceActionComplete += results.Add;
+                handshakeA.DeviceAction();
+                Assert.Equal(new object[] { "1", "1", "1" }, results.ToArray());
                 Assert.Equal("False", plc.Read("Gate.Start"));
             }
         }

@@ -8,26 +8,54 @@ namespace OPCDeviceService.Tests
 {
     public class StartTests
     {
+        /// <summary>Starts the program in the PLC's working folder with the shipped settings and waits until it is connected.</summary>
+        private static Process Start(Plc plc, BlockingCollection<string> lines)
+        {
+            ProcessStartInfo info = new ProcessStartInfo("dotnet") { WorkingDirectory = Path.GetDirectoryName(plc.Folder), RedirectStandardInput = true, RedirectStandardOutput = true };
+            info.ArgumentList.Add(typeof(Program).Assembly.Location);
+            Process program = Process.Start(info);
+            program.OutputDataReceived += (sender, e) => { if (e.Data != null) lines.Add(e.Data); };
+            program.BeginOutputReadLine();
+            Assert.Equal("ServerState 1", Plc.Take(lines));
+            return program;
+        }
+
+        private static void End(Process program)
+        {
+            program.StandardInput.Close();
+            Assert.True(program.WaitForExit((int)Plc.Timeout.TotalMilliseconds));
+            Assert.Equal(0, program.ExitCode);
+        }
+
         [Fact]
         public void TypedGroupRunsItsHandshakeAgainstThePlayedPlc()
         {
             using (Plc plc = new Plc())
             {
-                ProcessStartInfo info = new ProcessStartInfo("dotnet") { WorkingDirectory = Path.GetDirectoryName(plc.Folder), RedirectStandardInput = true, RedirectStandardOutput = true };
-                info.ArgumentList.Add(typeof(Program).Assembly.Location);
                 BlockingCollection<string> lines = new BlockingCollection<string>();
-                using (Process program = Process.Start(info))
+                using (Process program = Start(plc, lines))
                 {
-                    program.OutputDataReceived += (sender, e) => { if (e.Data != null) lines.Add(e.Data); };
-                    program.BeginOutputReadLine();
-                    Assert.Equal("ServerState 1", Plc.Take(lines));
                     program.StandardInput.WriteLine("Door");
                     plc.AnswerRequest("Door");
                     Assert.Equal("Door DeviceActionComplete 0", Plc.Take(lines));
-                    program.StandardInput.Close();
-                    Assert.True(program.WaitForExit((int)Plc.Timeout.TotalMilliseconds));
-                    Assert.Equal(0, program.ExitCode);
+                    End(program);
                 }
+            }
+        }
+
+        [Fact]
+        public void EndOfInputLeavesBeltStartAndRequestFalse()
+        {
+            using (Plc plc = new Plc())
+            {
+                using (Process program = Start(plc, new BlockingCollection<string>()))
+                {
+                    plc.Write("Belt.Start", true);
+                    plc.Write("Belt.Request", true);
+                    End(program);
+                }
+                Assert.Equal("False", plc.Read("Belt.Start"));
+                Assert.Equal("False", plc.Read("Belt.Request"));
             }
         }
 

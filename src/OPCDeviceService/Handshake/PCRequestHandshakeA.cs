@@ -46,6 +46,35 @@ namespace OPCDeviceService.Handshake
 
         private bool isCountdownItemRead;
 
+        /// <summary>
+        /// 初始化：由Group创建OPC组与条目，并订阅OPC组事件
+        /// </summary>
+        public PCRequestHandshakeA(Server server, Device.Group group)
+        {
+            try
+            {
+                this.server = server;
+                this.group = group;
+                Group opc = new Group(server, group);
+                opc.InitLoad();
+                opcGroup = opc.opcGroup;
+                OPCItem = opc.OPCItem;
+                DeviceItem = opc.DeviceItem;
+                OPCItems = opcGroup.OPCItems;
+                opcGroup.AsyncWriteComplete += new DIOPCGroupEvent_AsyncWriteCompleteEventHandler(opcGroup_AsyncWriteComplete);
+                opcGroup.AsyncReadComplete += new DIOPCGroupEvent_AsyncReadCompleteEventHandler(opcGroup_AsyncReadComplete);
+                opcGroup.DataChange += new DIOPCGroupEvent_DataChangeEventHandler(opcGroup_DataChange);
+                StartClientHandle = DeviceItem.Where(n => n.Name == "Start").FirstOrDefault().ClientHandle;
+                RequestClientHandle = DeviceItem.Where(n => n.Name == "Request").FirstOrDefault().ClientHandle;
+                ReceiveClientHandle = DeviceItem.Where(n => n.Name == "Receive").FirstOrDefault().ClientHandle;
+                CompleteClientHandle = DeviceItem.Where(n => n.Name == "Complete").FirstOrDefault().ClientHandle;
+            }
+            catch (Exception x)
+            {
+                Log.Log.GetIns().WriteErrorLog(x, Log.Log.LogType.Error);
+            }
+        }
+
 
         /// <summary>
         /// 执行

@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
 using OPCDeviceService.Handshake;
 using OPCDeviceService.Xml;
 
@@ -24,6 +26,7 @@ namespace OPCDeviceService.Service
 
             Dictionary<string, Action> actions = new Dictionary<string, Action>();
             List<IDisposable> handshakes = new List<IDisposable>();
+            List<ManualResetEventSlim> cleared = new List<ManualResetEventSlim>();
             foreach (Device.Group group in settings.listGroups)
             {
                 string name = group.Name;
@@ -41,6 +44,22 @@ namespace OPCDeviceService.Service
                         pcS.DeviceActionComplete += deviceActionComplete.Invoke;
                         actions[name] = pcS.DeviceAction;
                         handshakes.Add(pcS);
+                        break;
+                    case "PCRequestHandshakeA":
+                        PCRequestHandshakeA pcA = new PCRequestHandshakeA(server, group);
+                        pcA.DeviceActionComplete += deviceActionComplete.Invoke;
+                        actions[name] = pcA.DeviceAction;
+                        handshakes.Add(pcA);
+                        //Dispose写Start、Request为False（两个条目），退出前等待写入完成
+                        ManualResetEventSlim written = new ManualResetEventSlim();
+                        server.ListOPCGroups.Last().AsyncWriteComplete += (int TransactionID, int NumItems, ref Array ClientHandles, ref Array Errors) =>
+                        {
+                            if (NumItems == 2)
+                            {
+                                written.Set();
+                            }
+                        };
+                        cleared.Add(written);
                         break;
                 }
             }
@@ -60,6 +79,10 @@ namespace OPCDeviceService.Service
             foreach (IDisposable handshake in handshakes)
             {
                 handshake.Dispose();
+            }
+            foreach (ManualResetEventSlim written in cleared)
+            {
+                written.Wait(TimeSpan.FromSeconds(30));
             }
             return 0;
         }
