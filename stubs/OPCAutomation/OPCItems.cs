@@ -24,9 +24,16 @@ namespace OPCAutomation
                 OPCItem item = new OPCItem(server, ItemID, ClientHandle, items.Count + 1);
                 lock (server.FileLock)
                 {
-                    if (!File.Exists(item.Path))
+                    try
                     {
-                        File.WriteAllText(item.Path, "False");
+                        using (StreamWriter writer = new StreamWriter(new FileStream(item.Path, FileMode.CreateNew)))
+                        {
+                            writer.Write("False");
+                        }
+                    }
+                    catch (IOException)
+                    {
+                        // the tag's file is there already
                     }
                 }
                 items.Add(item);
