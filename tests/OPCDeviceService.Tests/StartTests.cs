@@ -60,6 +60,42 @@ namespace OPCDeviceService.Tests
         }
 
         [Fact]
+        public void ScannerRequestIsAnsweredAndReleased()
+        {
+            using (Plc plc = new Plc())
+            {
+                BlockingCollection<string> lines = new BlockingCollection<string>();
+                using (Process program = Start(plc, lines))
+                {
+                    plc.Write("Scanner.Start", true);
+                    plc.Write("Scanner.Request", true);
+                    Assert.Equal("Scanner DeviceActionComplete 0", Plc.Take(lines));
+                    program.StandardInput.WriteLine("Scanner");
+                    plc.Write("Scanner.Request", false);
+                    Assert.Equal("Scanner RequestActionComplete 0", Plc.Take(lines));
+                    End(program);
+                }
+            }
+        }
+
+        [Fact]
+        public void SensorSignalOnAndOffIsReported()
+        {
+            using (Plc plc = new Plc())
+            {
+                BlockingCollection<string> lines = new BlockingCollection<string>();
+                using (Process program = Start(plc, lines))
+                {
+                    plc.Write("Sensor.Signal", true);
+                    Assert.Equal("Sensor DeviceActionComplete 1", Plc.Take(lines));
+                    plc.Write("Sensor.Signal", false);
+                    Assert.Equal("Sensor DeviceActionComplete 0", Plc.Take(lines));
+                    End(program);
+                }
+            }
+        }
+
+        [Fact]
         public void MissingServerEndsWithOne()
         {
             using (Plc plc = new Plc())

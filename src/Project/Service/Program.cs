@@ -61,6 +61,33 @@ namespace OPCDeviceService.Service
                         };
                         cleared.Add(written);
                         break;
+                    case "PLCRepuestHandshake":
+                        PLCRepuestHandshake plcRequest = new PLCRepuestHandshake(name);
+                        plcRequest.StartName = group.listItems.First(n => n.Name == "Start").ItemID;
+                        plcRequest.RequestName = group.listItems.First(n => n.Name == "Request").ItemID;
+                        plcRequest.DeviceActionComplete += deviceActionComplete.Invoke;
+                        plcRequest.RequestActionComplete += value => Console.WriteLine(name + " RequestActionComplete " + value);
+                        Watch(server, group, (item, value) =>
+                        {
+                            if (item.Name == "Start")
+                            {
+                                plcRequest.Start = value;
+                            }
+                            else if (item.Name == "Request")
+                            {
+                                plcRequest.Request = value;
+                            }
+                        });
+                        actions[name] = plcRequest.GetRequestOFF;
+                        handshakes.Add(plcRequest);
+                        break;
+                    case "MonitorDevice":
+                        MonitorDevice monitor = new MonitorDevice(name);
+                        monitor.MonitorName = group.listItems[0].ItemID;
+                        monitor.DeviceActionComplete += deviceActionComplete.Invoke;
+                        Watch(server, group, (item, value) => monitor.DeviceValue = value);
+                        handshakes.Add(monitor);
+                        break;
                 }
             }
 
@@ -85,6 +112,26 @@ namespace OPCDeviceService.Service
                 written.Wait(TimeSpan.FromSeconds(30));
             }
             return 0;
+        }
+
+        /// <summary>
+        /// 为组创建OPC组：数据变化时传出每个质量良好的条目及其布尔值
+        /// </summary>
+        private static void Watch(Server server, Device.Group group, Action<Device.Item, bool> itemChange)
+        {
+            Group opc = new Group(server, group);
+            opc.DataChange += (int TransactionID, int NumItems, ref Array ClientHandles, ref Array ItemValues, ref Array Qualities, ref Array TimeStamps) =>
+            {
+                for (int i = 0; i < NumItems; i++)
+                {
+                    int clientHandle = Convert.ToInt32(ClientHandles.GetValue(i));
+                    if (Convert.ToInt32(Qualities.GetValue(i)) == 192)
+                    {
+                        itemChange(group.listItems.First(n => n.ClientHandle == clientHandle), true.Equals(ItemValues.GetValue(i)));
+                    }
+                }
+            };
+            opc.InitLoad();
         }
     }
 }
