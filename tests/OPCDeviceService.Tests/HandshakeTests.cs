@@ -42,6 +42,16 @@ namespace OPCDeviceService.Tests
         }
 
         [Fact]
+        public void PlcRequestOffAskedWhenAlreadyOffIsAnsweredAtOnce()
+        {
+            BlockingCollection<object> released = new BlockingCollection<object>();
+            PLCRepuestHandshake handshake = new PLCRepuestHandshake("Scanner");
+            handshake.RequestActionComplete += released.Add;
+            handshake.GetRequestOFF();
+            Assert.Equal(new object[] { "0" }, released.ToArray());
+        }
+
+        [Fact]
         public void GroupWithFewerThanFourItemsAnswersOne()
         {
             using (Plc plc = new Plc())
