@@ -56,8 +56,11 @@ namespace OPCAutomation
             CancelID = TransactionID;
             Task.Run(() =>
             {
+                Read(items, out object[] values, out int[] qualities, out DateTime[] stamps);
                 Array ClientHandles = items.Select(n => n.ClientHandle).ToArray();
-                Read(items, out Array ItemValues, out Array Qualities, out Array TimeStamps);
+                Array ItemValues = values;
+                Array Qualities = qualities;
+                Array TimeStamps = stamps;
                 Array ItemErrors = new int[items.Length];
                 AsyncReadComplete?.Invoke(TransactionID, items.Length, ref ClientHandles, ref ItemValues, ref Qualities, ref TimeStamps, ref ItemErrors);
             });
@@ -90,9 +93,10 @@ namespace OPCAutomation
 
         public void SyncRead(short Source, int NumItems, ref Array ServerHandles, out Array Values, out Array Errors, out object Qualities, out object TimeStamps)
         {
-            Read(Find(NumItems, ServerHandles, out Errors), out Values, out Array ItemQualities, out Array ItemTimeStamps);
-            Qualities = ItemQualities;
-            TimeStamps = ItemTimeStamps;
+            Read(Find(NumItems, ServerHandles, out Errors), out object[] values, out int[] qualities, out DateTime[] stamps);
+            Values = values;
+            Qualities = qualities;
+            TimeStamps = stamps;
         }
 
         public void SyncWrite(int NumItems, ref Array ServerHandles, ref Array Values, out Array Errors)
@@ -113,10 +117,10 @@ namespace OPCAutomation
         }
 
         /// <summary>Reads the tags: quality 192 for a tag read, 0 (and no value) when it cannot be read.</summary>
-        private static void Read(OPCItem[] items, out Array ItemValues, out Array Qualities, out Array TimeStamps)
+        private static void Read(OPCItem[] items, out object[] values, out int[] qualities, out DateTime[] stamps)
         {
-            object[] values = new object[items.Length];
-            int[] qualities = new int[items.Length];
+            values = new object[items.Length];
+            qualities = new int[items.Length];
             for (int i = 0; i < items.Length; i++)
             {
                 try
@@ -129,9 +133,7 @@ namespace OPCAutomation
                     // unknown item or unreadable file: bad quality
                 }
             }
-            ItemValues = values;
-            Qualities = qualities;
-            TimeStamps = items.Select(n => DateTime.Now).ToArray();
+            stamps = items.Select(n => DateTime.Now).ToArray();
         }
 
         /// <summary>Raises DataChange with the items whose value changed since the last report, or all of them.</summary>
@@ -140,20 +142,20 @@ namespace OPCAutomation
             lock (reported)
             {
                 OPCItem[] items = OPCItems.ToArray();
-                Read(items, out Array values, out Array qualities, out Array stamps);
-                int[] changed = Enumerable.Range(0, items.Length).Where(i => all || !reported.TryGetValue(items[i], out object last) || !Equals(last, values.GetValue(i))).ToArray();
+                Read(items, out object[] values, out int[] qualities, out DateTime[] stamps);
+                int[] changed = Enumerable.Range(0, items.Length).Where(i => all || !reported.TryGetValue(items[i], out object last) || !Equals(last, values[i])).ToArray();
                 if (changed.Length == 0)
                 {
                     return;
                 }
                 foreach (int i in changed)
                 {
-                    reported[items[i]] = values.GetValue(i);
+                    reported[items[i]] = values[i];
                 }
                 Array ClientHandles = changed.Select(i => items[i].ClientHandle).ToArray();
-                Array ItemValues = changed.Select(i => values.GetValue(i)).ToArray();
-                Array Qualities = changed.Select(i => (int)qualities.GetValue(i)).ToArray();
-                Array TimeStamps = changed.Select(i => (DateTime)stamps.GetValue(i)).ToArray();
+                Array ItemValues = changed.Select(i => values[i]).ToArray();
+                Array Qualities = changed.Select(i => qualities[i]).ToArray();
+                Array TimeStamps = changed.Select(i => stamps[i]).ToArray();
                 DataChange?.Invoke(TransactionID, changed.Length, ref ClientHandles, ref ItemValues, ref Qualities, ref TimeStamps);
             }
         }
