@@ -2,6 +2,7 @@ using OPCDeviceService.Device;
 using OPCDeviceService.Log;
 using System;
 using System.Collections;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.ComponentModel;
@@ -91,9 +92,9 @@ namespace OPCDeviceService.Handshake
         /// </summary>
         private OPCDeviceService.Device.Group group;
         /// <summary>
-        /// 是否写入完成变量
+        /// 各次写入是否完成变量（键：点位名与写入值）
         /// </summary>
-		private bool isWriteComplete = false;
+		private ConcurrentDictionary<string, bool> isWriteComplete = new ConcurrentDictionary<string, bool>();
 		#endregion
 		/// <summary>
 		/// 设备类初始化
@@ -147,11 +148,11 @@ namespace OPCDeviceService.Handshake
         /// </summary>
         /// <param name="ItemName"></param>
         /// <param name="value"></param>
-        private void ItemWrite(string ItemName, object value)
+        private void ItemWrite(string ItemName, object value, bool isRetry = false)
         {
             try
             {
-                isWriteComplete = false;
+                isWriteComplete[ItemName + value] = false;
                 Task dowork = new Task(() =>
                 {
                     try
@@ -192,7 +193,7 @@ namespace OPCDeviceService.Handshake
                     int x = 0;
                     while (x * 100 < 6000) //6s timeout
                     {
-                        if (isWriteComplete)
+                        if (isWriteComplete[ItemName + value])
                         {
                             return;
                         }
@@ -208,13 +209,13 @@ namespace OPCDeviceService.Handshake
                     delay.Dispose();
                 }
 
-                if (!isWriteComplete)
+                if (!isWriteComplete[ItemName + value] && !isRetry)//未完成则重写一次
                 {
                     using (BackgroundWorker b = new BackgroundWorker())
                     {
                         b.DoWork += (send, args) =>
                         {
-                            ItemWrite(ItemName, value);
+                            ItemWrite(ItemName, value, true);
                         };
                         b.RunWorkerCompleted += (send, args) =>
                         {
@@ -254,7 +255,7 @@ namespace OPCDeviceService.Handshake
                     Array.Copy(Errors, arrErrors, Errors.Length);
                     if (arrErrors.Where(b => b != 0).Count() == 0)
 					{
-						isWriteComplete = true;
+						isWriteComplete[TransactionName + (TransactionID == group.TransactionID ? 0 : 1)] = true;
 						ReturnJudge(TransactionID, TransactionName);
 					}
 				}
@@ -437,7 +438,10 @@ namespace OPCDeviceService.Handshake
 
 		public void Dispose()
 		{
-			isWriteComplete = true;
+			foreach (string write in isWriteComplete.Keys)
+			{
+				isWriteComplete[write] = true;
+			}
             Start = false;
             Request = false;
 		}
