@@ -4,6 +4,7 @@ using OPCDeviceService.Xml;
 using OPCAutomation;
 using System;
 using System.Collections;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
@@ -41,7 +42,7 @@ namespace OPCDeviceService.Handshake
 
         private ArrayList arrLog;
 
-        private bool isWriteComplete;
+        private ConcurrentDictionary<string, bool> isWriteComplete = new ConcurrentDictionary<string, bool>();//各次写入是否完成（键：事务ID与首个条目的Client句柄）
         private bool isReadComplete;
 
         private bool isCountdownItemRead;
@@ -216,11 +217,12 @@ namespace OPCDeviceService.Handshake
         /// <param name="ServerHandlesValues"></param>
         /// <param name="TransactionID"></param>
         /// <param name="ItemName"></param>
-        public void AsyncWrite(Dictionary<int, object> ServerHandlesValues, int TransactionID, string ItemName)
+        public void AsyncWrite(Dictionary<int, object> ServerHandlesValues, int TransactionID, string ItemName, bool isRetry = false)
         {//异步写入
             try
             {
-                isWriteComplete = false;
+                string write = TransactionID + "," + DeviceItem.First(n => n.ServerHandle == ServerHandlesValues.ElementAt(0).Key).ClientHandle;
+                isWriteComplete[write] = false;
                 if (opcGroup.IsSubscribed)//判断组是否支持异步
                 {
                     Array ClientHandles;
@@ -250,7 +252,7 @@ namespace OPCDeviceService.Handshake
                     int watetime = 0;//写入等待时间
                     while (watetime * 100 < (6000))
                     {
-                        if (isWriteComplete)
+                        if (isWriteComplete[write])
                             break;
                         Thread.Sleep(100);
                         watetime++;
@@ -269,14 +271,14 @@ namespace OPCDeviceService.Handshake
                         ((IDisposable)task).Dispose();
                 }
 
-                if (!isWriteComplete)//根据异步通知事件判断异步写入是否真的完成
+                if (!isWriteComplete[write] && !isRetry)//根据异步通知事件判断异步写入是否真的完成
                 {//异步写入异常=>重新异步写入一次
                     BackgroundWorker bw = new BackgroundWorker();
                     try
                     {
                         bw.DoWork += new DoWorkEventHandler((send, args) =>
                         {
-                            AsyncWrite(ServerHandlesValues, TransactionID, ItemName);
+                            AsyncWrite(ServerHandlesValues, TransactionID, ItemName, true);
                         });
                         bw.RunWorkerCompleted += new RunWorkerCompletedEventHandler((send, args) =>
                         {
@@ -319,7 +321,7 @@ namespace OPCDeviceService.Handshake
                     int Count = _Errors.Where(b => b != 0).Count();
                     if (Count == 0)//0表示全部写入成功
                     {
-                        isWriteComplete = true;
+                        isWriteComplete[TransactionID + "," + ClientHandles.GetValue(0)] = true;
 
                         if (ClientHandles.Length > 0)
                         {
@@ -444,7 +446,7 @@ namespace OPCDeviceService.Handshake
         /// <param name="ServerHandles"></param>
         /// <param name="TransactionID"></param>
         /// <param name="ItemName"></param>
-        public void AsyncRead(int[] ServerHandles, int TransactionID, string ItemName)
+        public void AsyncRead(int[] ServerHandles, int TransactionID, string ItemName, bool isRetry = false)
         {//异步读取
             try
             {
@@ -494,14 +496,14 @@ namespace OPCDeviceService.Handshake
                         ((IDisposable)task).Dispose();
                 }
 
-                if (!isReadComplete)//根据异步通知事件判断异步读取是否真的完成
+                if (!isReadComplete && !isRetry)//根据异步通知事件判断异步读取是否真的完成
                 {//异步读取异常=>重新异步读取一次
                     BackgroundWorker bw = new BackgroundWorker();
                     try
                     {
                         bw.DoWork += new DoWorkEventHandler((send, args) =>
                         {
-                            AsyncRead(ServerHandles, TransactionID, ItemName);
+                            AsyncRead(ServerHandles, TransactionID, ItemName, true);
                         });
                         bw.RunWorkerCompleted += new RunWorkerCompletedEventHandler((send, args) =>
                         {
@@ -655,7 +657,10 @@ namespace OPCDeviceService.Handshake
 
         public void Dispose()
         {
-            isWriteComplete = true;
+            foreach (string write in isWriteComplete.Keys)
+            {
+                isWriteComplete[write] = true;
+            }
             isReadComplete = true;
             isCountdownItemRead = false;
             arrLog = new ArrayList();
