@@ -4,6 +4,7 @@ using OPCDeviceService.Log;
 using OPCDeviceService.Service;
 using System;
 using System.Collections;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Data;
@@ -80,9 +81,9 @@ namespace OPCDeviceService.Handshake
         private ArrayList arrLog = null;
 
         /// <summary>
-        /// 是否写入起始与请求完成
+        /// 各次写入起始与请求是否完成（键：事务ID与首个条目的Client句柄）
         /// </summary>
-        private bool isWriteComplete = false;
+        private ConcurrentDictionary<string, bool> isWriteComplete = new ConcurrentDictionary<string, bool>();
 
         /// <summary>
         /// 是否读取接收与完成完成
@@ -229,7 +230,7 @@ namespace OPCDeviceService.Handshake
         /// <param name="ServerHandlesValues">写入的ServerHandle，对应的写入值</param>
         /// <param name="TransactionID">传输ID</param>
         /// <param name="ItemName">写入的项名称</param>
-        public void AsyncWrite(Dictionary<int, object> ServerHandlesValues, int TransactionID, string ItemName)
+        public void AsyncWrite(Dictionary<int, object> ServerHandlesValues, int TransactionID, string ItemName, bool isRetry = false)
         {
             Array Errors;
 
@@ -237,7 +238,8 @@ namespace OPCDeviceService.Handshake
 
             try
             {
-                isWriteComplete = false;
+                string write = TransactionID + "," + DeviceItem.First(n => n.ServerHandle == ServerHandlesValues.ElementAt(0).Key).ClientHandle;
+                isWriteComplete[write] = false;
                 if (opcGroup.IsSubscribed == true)
                 {
                     int[] ServerHandles = new int[ServerHandlesValues.Count + 1];
@@ -267,7 +269,7 @@ namespace OPCDeviceService.Handshake
                 {
                     for (int i = 0; i * 100 < 30 * 200; i++)
                     {
-                        if (isWriteComplete)
+                        if (isWriteComplete[write])
                         {
                             break;
                         }
@@ -283,15 +285,15 @@ namespace OPCDeviceService.Handshake
                     task.Dispose();
                 }
 
-                //判断异步写取消任务
-                if (!isWriteComplete)
+                //判断异步写取消任务，未完成则重写一次
+                if (!isWriteComplete[write] && !isRetry)
                 {
                     using (BackgroundWorker backgroundWorker = new BackgroundWorker())
                     {
                         backgroundWorker.DoWork += new DoWorkEventHandler(
                             delegate (object send, DoWorkEventArgs args)
                             {
-                                AsyncWrite(ServerHandlesValues, TransactionID, ItemName);
+                                AsyncWrite(ServerHandlesValues, TransactionID, ItemName, true);
                             }
                         );
 
@@ -329,7 +331,7 @@ namespace OPCDeviceService.Handshake
                     Array.Copy(Errors, errLog, Errors.Length);
                     if (errLog.Where(b => b != 0).Count() == 0)
                     {
-                        isWriteComplete = true;
+                        isWriteComplete[TransactionID + "," + ClientHandles.GetValue(0)] = true;
                         if (ClientHandles.Length > 0)
                         {
                             int[] clientHandles = new int[ClientHandles.Length];
@@ -455,7 +457,7 @@ namespace OPCDeviceService.Handshake
         /// <param name="ServerHandles"></param>
         /// <param name="TransactionID"></param>
         /// <param name="ItemName"></param>
-        public void AsyncRead(int[] ServerHandles, int TransactionID, string ItemName)
+        public void AsyncRead(int[] ServerHandles, int TransactionID, string ItemName, bool isRetry = false)
         {
             Array Errors;
             int[] arrayServerHandles;
@@ -503,15 +505,15 @@ namespace OPCDeviceService.Handshake
                     task.Dispose();
                 }
 
-                //判断异步读取任务
-                if (!isReadComplete)
+                //判断异步读取任务，未完成则重读一次
+                if (!isReadComplete && !isRetry)
                 {
                     using (BackgroundWorker backgroundWorker = new BackgroundWorker())
                     {
                         backgroundWorker.DoWork += new DoWorkEventHandler(
                             delegate (object send, DoWorkEventArgs args)
                             {
-                                AsyncRead(ServerHandles, TransactionID, ItemName);
+                                AsyncRead(ServerHandles, TransactionID, ItemName, true);
                             }
                         );
 
@@ -669,7 +671,10 @@ namespace OPCDeviceService.Handshake
 
         public void Dispose()
         {
-            isWriteComplete = true;
+            foreach (string write in isWriteComplete.Keys)
+            {
+                isWriteComplete[write] = true;
+            }
             isReadComplete = true;
             isCountdownItemRead = false;
             arrLog = new ArrayList();
