@@ -329,7 +329,7 @@ namespace OPCDeviceService.Handshake
                             Array.Copy(ClientHandles, _ClientHandles, ClientHandles.Length);
                             int ClientHandle = _ClientHandles[0];
                             //整个流程中出现了两条线交叉操作组（启动请求时按顺序执行，清理时随时可以启动一次）。所在判断异步写入完成时，通过TransactionID全局事务ID值决定，完成后流程比较复杂
-                            if (ClientHandle == StartClientHandle)//启动完成后=>请求
+                            if (ClientHandle == StartClientHandle && NumItems == 1)//启动完成后=>请求（清理时写两个条目，在下面返回）
                             {
                                 if (TransactionID == group.TransactionID)//启动完成的“停止”动作，说明写入成功
                                 {//停止完成=>发送“设备动作执行完成”标志，系统发送到云端

@@ -338,7 +338,7 @@ namespace OPCDeviceService.Handshake
                             Array.Copy(ClientHandles, clientHandles, ClientHandles.Length);
                             int clientHandle = clientHandles[0];
                             //启动写命令成功回调
-                            if (clientHandle == StartClientHandle)
+                            if (clientHandle == StartClientHandle && NumItems == 1)
                             {
                                 //写启动OFF成功
                                 if (TransactionID == group.TransactionID)
