@@ -38,7 +38,15 @@ namespace OPCDeviceService.Tests
                     program.StandardInput.WriteLine("Door");
                     plc.AnswerRequest("Door");
                     Assert.Equal("Door DeviceActionComplete 0", Plc.Take(lines));
+                    //ended while the PLC has not completed: nothing is reported as done
+                    program.StandardInput.WriteLine("Door");
+                    plc.WaitFor("Door.Request", true);
+                    plc.Write("Door.Receive", true);
+                    plc.Write("Door.Complete", true);
+                    plc.WaitFor("Door.Request", false);
                     End(program);
+                    program.WaitForExit();
+                    Assert.Empty(lines);
                 }
             }
         }

@@ -521,9 +521,9 @@ namespace OPCDeviceService.Handshake
         public void Dispose()
         {
             isWriteComplete = true;
+            isRunning = false;//先停止，清理不报告动作完成
             Start = false;
             Request = false;
-            isRunning = false;
         }
 
 
