@@ -438,6 +438,8 @@ namespace OPCDeviceService.Handshake
 
 		public void Dispose()
 		{
+			SyncGroup.SyncWriteComplete -= new Group.SyncWriteCompleteEventHandler(SyncGroup_SyncWriteComplete);
+			SyncGroup.DataChange -= new Group.DataChangeEventHandler(SyncGroup_DataChange);
 			foreach (string write in isWriteComplete.Keys)
 			{
 				isWriteComplete[write] = true;

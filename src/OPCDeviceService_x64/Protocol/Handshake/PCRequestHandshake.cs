@@ -520,6 +520,8 @@ namespace OPCDeviceService.Handshake
 
         public void Dispose()
         {
+            SyncGroup.AsyncWriteComplete -= new Group.AsyncWriteCompleteEventHandler(SyncGroup_AsyncWriteComplete);
+            SyncGroup.DataChange -= new Group.DataChangeEventHandler(SyncGroup_DataChange);
             isWriteComplete = true;
             isRunning = false;//先停止，清理不报告动作完成
             Start = false;
