@@ -40,7 +40,7 @@ namespace OPCDeviceService.Handshake
         private int ReceiveClientHandle;
         private int CompleteClientHandle;
 
-        private ArrayList arrLog;
+        [ThreadStatic] private static ArrayList arrLog;//每个线程一份，并发写日志时互不覆盖
 
         private ConcurrentDictionary<string, bool> isWriteComplete = new ConcurrentDictionary<string, bool>();//各次写入是否完成（键：事务ID与首个条目的Client句柄）
         private bool isReadComplete;

@@ -28,7 +28,7 @@ namespace OPCDeviceService.Handshake
         public event DeviceActionEventArgs DeviceActionComplete;
 		#endregion
         #region 握手变量
-        private ArrayList arrLog = new ArrayList();
+        [ThreadStatic] private static ArrayList arrLog;//每个线程一份，并发写日志时互不覆盖
         private bool _Start = false;
         public bool Start
         {

@@ -70,7 +70,7 @@ namespace OPCDeviceService
         public delegate void SyncWriteCompleteEventHandler(int TransactionID, string TransactionName, int NumItems, ref Array ServerHandles, ref Array ItemValues, ref Array Errors);
         public event SyncWriteCompleteEventHandler SyncWriteComplete;
 
-        ArrayList arrLog = new ArrayList();
+        [ThreadStatic] private static ArrayList arrLog;//每个线程一份，并发写日志时互不覆盖
         Device.Group group = null;
         Server server = null;
         public OPCDeviceService.Device.Item[] DeviceItem = null;

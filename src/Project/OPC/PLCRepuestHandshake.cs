@@ -12,7 +12,7 @@ namespace OPCDeviceService.Handshake
         public event DeviceActionEventArgs RequestActionComplete;
 
         private string LogName = "";
-        private ArrayList arrLog=new ArrayList();
+        [ThreadStatic] private static ArrayList arrLog;//每个线程一份，并发写日志时互不覆盖
 
         public PLCRepuestHandshake(string LogName)
         {

@@ -17,7 +17,7 @@ namespace OPCDeviceService.Handshake
         public bool isRunning = false;
         public delegate void DeviceActionEventArgs(object ActionEventArgs);
         public event DeviceActionEventArgs DeviceActionComplete;
-        private ArrayList arrLog = new ArrayList();
+        [ThreadStatic] private static ArrayList arrLog;//每个线程一份，并发写日志时互不覆盖
         private bool _Start = false;
         private bool _Request = false;
         private bool _Receive = false;

@@ -78,7 +78,7 @@ namespace OPCDeviceService.Handshake
         /// <summary>
         /// 日志记录
         /// </summary>
-        private ArrayList arrLog = null;
+        [ThreadStatic] private static ArrayList arrLog;//每个线程一份，并发写日志时互不覆盖
 
         /// <summary>
         /// 各次写入起始与请求是否完成（键：事务ID与首个条目的Client句柄）
