@@ -23,6 +23,7 @@ namespace OPCDeviceService.Log
                             sw.Write(content);
                         }
                     }
+                    bol = true;
                 }
                 return bol;
             }
