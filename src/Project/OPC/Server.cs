@@ -47,6 +47,7 @@ namespace OPCDeviceService
             }
             catch (Exception ex)
             {
+                Log.Log.GetIns().WriteErrorLog(ex, Log.Log.LogType.Error);
             }
         }
 
