@@ -152,7 +152,8 @@ namespace OPCDeviceService.Handshake
         {
             try
             {
-                isWriteComplete[ItemName + value] = false;
+                string write = ItemName + value;
+                isWriteComplete[write] = false;
                 Task dowork = new Task(() =>
                 {
                     try
@@ -193,7 +194,7 @@ namespace OPCDeviceService.Handshake
                     int x = 0;
                     while (x * 100 < 6000) //6s timeout
                     {
-                        if (isWriteComplete[ItemName + value])
+                        if (isWriteComplete[write])
                         {
                             return;
                         }
@@ -209,7 +210,7 @@ namespace OPCDeviceService.Handshake
                     delay.Dispose();
                 }
 
-                if (!isWriteComplete[ItemName + value] && !isRetry)//未完成则重写一次
+                if (!isWriteComplete[write] && !isRetry)//未完成则重写一次
                 {
                     using (BackgroundWorker b = new BackgroundWorker())
                     {
