@@ -280,7 +280,7 @@ namespace OPCDeviceService
                             tempitems[j + 1] = ServerHandles[j];
                         }
                         Array items = tempitems;
-                        opcGroup.SyncRead(short.Parse("2"), ServerHandles.Count(), ref items, out Array values, out Array errors, out object qualities1, out object timeStamps);
+                        opcGroup.SyncRead((short)OPCDATASOURCE.OPCDevice, ServerHandles.Count(), ref items, out Array values, out Array errors, out object qualities1, out object timeStamps);
                         if (SyncReadComplete != null)
                         {
                             Array qualities = (Array)qualities1;
