@@ -364,7 +364,7 @@ namespace OPCDeviceService.Handshake
                 {
                     int[] intQualities = new int[Qualities.Length];
                     Array.Copy(Qualities, intQualities, Qualities.Length);
-                    if (intQualities.Where(b => b != 192).Count() == 0)
+                    if (intQualities.Where(b => b != (int)ItemQuality.GOOD).Count() == 0)
                     {
                         if (ClientHandles.Length > 0 && ItemValues.Length>0)
                         {

@@ -546,7 +546,7 @@ namespace OPCDeviceService.Handshake
                 {
                     int[] _Qualities = new int[Qualities.Length];
                     Array.Copy(Qualities, _Qualities, Qualities.Length);
-                    int Count = _Qualities.Where(b => b != 192).Count();//192表示读取质量良好
+                    int Count = _Qualities.Where(b => b != (int)ItemQuality.GOOD).Count();//192表示读取质量良好
                     if (Count == 0)
                     {
                         isReadComplete = true;

@@ -348,7 +348,7 @@ namespace OPCDeviceService.Handshake
 				{
 					int[] arrQualities = new int[Qualities.Length];
                     Array.Copy(Qualities, arrQualities, Qualities.Length);
-                    if (arrQualities.Where(b => b != 192).Count() == 0)
+                    if (arrQualities.Where(b => b != (int)ItemQuality.GOOD).Count() == 0)
                     {
                         if (ClientHandles.Length > 0 && ItemValues.Length > 0)
                         {

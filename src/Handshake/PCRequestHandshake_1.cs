@@ -551,7 +551,7 @@ namespace OPCDeviceService.Handshake
                 {
                     int[] isSuccess = new int[Qualities.Length];
                     Array.Copy(Qualities, isSuccess, Qualities.Length);
-                    if (isSuccess.Where(b => b != 192).Count() == 0)
+                    if (isSuccess.Where(b => b != (int)ItemQuality.GOOD).Count() == 0)
                     {
                         isReadComplete = true;
                         if (ClientHandles.Length > 0)

@@ -125,7 +125,7 @@ namespace OPCDeviceService.Service
                 for (int i = 0; i < NumItems; i++)
                 {
                     int clientHandle = Convert.ToInt32(ClientHandles.GetValue(i));
-                    if (Convert.ToInt32(Qualities.GetValue(i)) == 192)
+                    if (Convert.ToInt32(Qualities.GetValue(i)) == (int)Device.ItemQuality.GOOD)
                     {
                         itemChange(group.listItems.First(n => n.ClientHandle == clientHandle), true.Equals(ItemValues.GetValue(i)));
                     }
