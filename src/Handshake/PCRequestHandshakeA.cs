@@ -140,7 +140,7 @@ namespace OPCDeviceService.Handshake
                         finally
                         {
                             if (bw != null)
-                                ((IDisposable)bw).Dispose();
+                                bw.Dispose();
                         }
                     }
                     catch (Exception x)
@@ -194,7 +194,7 @@ namespace OPCDeviceService.Handshake
                         finally
                         {
                             if (bw != null)
-                                ((IDisposable)bw).Dispose();
+                                bw.Dispose();
                         }
                     }
                     catch (Exception x)
@@ -268,7 +268,7 @@ namespace OPCDeviceService.Handshake
                 finally
                 {
                     if (task != null)
-                        ((IDisposable)task).Dispose();
+                        task.Dispose();
                 }
 
                 if (!isWriteComplete[write] && !isRetry)//根据异步通知事件判断异步写入是否真的完成
@@ -289,7 +289,7 @@ namespace OPCDeviceService.Handshake
                     finally
                     {
                         if (bw != null)
-                            ((IDisposable)bw).Dispose();
+                            bw.Dispose();
                     }
                 }
                 else
@@ -424,7 +424,7 @@ namespace OPCDeviceService.Handshake
                         finally
                         {
                             if (bw != null)
-                                ((IDisposable)bw).Dispose();
+                                bw.Dispose();
                         }
                     }
                     catch (Exception x)
@@ -493,7 +493,7 @@ namespace OPCDeviceService.Handshake
                 finally
                 {
                     if (task != null)
-                        ((IDisposable)task).Dispose();
+                        task.Dispose();
                 }
 
                 if (!isReadComplete && !isRetry)//根据异步通知事件判断异步读取是否真的完成
@@ -514,7 +514,7 @@ namespace OPCDeviceService.Handshake
                     finally
                     {
                         if (bw != null)
-                            ((IDisposable)bw).Dispose();
+                            bw.Dispose();
                     }
                 }
                 else
@@ -641,7 +641,7 @@ namespace OPCDeviceService.Handshake
                 finally
                 {
                     if (bw != null)
-                        ((IDisposable)bw).Dispose();
+                        bw.Dispose();
                 }
             }
             catch (Exception x)
