@@ -110,11 +110,9 @@ namespace OPCDeviceService.Handshake
         /// <param name="value"></param>
         private void ItemWrite(string ItemName, object value)
         {
-            Task task_Start = null;
-            Action action = null;
             try
             {
-                action = () =>
+                Action action = () =>
                 {
                     try
                     {
@@ -148,7 +146,7 @@ namespace OPCDeviceService.Handshake
                         Log.Log.GetIns().WriteErrorLog(x, Log.Log.LogType.Error);
                     }
                 };
-                task_Start = new Task(action);
+                Task task_Start = new Task(action);
                 task_Start.Start();
             }
             catch (Exception x)
@@ -161,11 +159,9 @@ namespace OPCDeviceService.Handshake
         /// </summary>
         private void ItemWriteDispose()
         {
-            Task task_Start = null;
-            Action action = null;
             try
             {
-                action = () =>
+                Action action = () =>
                 {
                     try
                     {
@@ -202,7 +198,7 @@ namespace OPCDeviceService.Handshake
                         Log.Log.GetIns().WriteErrorLog(x, Log.Log.LogType.Error);
                     }
                 };
-                task_Start = new Task(action);
+                Task task_Start = new Task(action);
                 task_Start.Start();
             }
             catch (Exception x)
@@ -395,11 +391,9 @@ namespace OPCDeviceService.Handshake
         /// <param name="ItemName"></param>
         private void ItemRead(string ItemName)
         {
-            Task task_Start = null;
-            Action action = null;
             try
             {
-                action = () =>
+                Action action = () =>
                 {
                     try
                     {
@@ -432,7 +426,7 @@ namespace OPCDeviceService.Handshake
                         Log.Log.GetIns().WriteErrorLog(x, Log.Log.LogType.Error);
                     }
                 };
-                task_Start = new Task(action);
+                Task task_Start = new Task(action);
                 task_Start.Start();
             }
             catch (Exception x)
