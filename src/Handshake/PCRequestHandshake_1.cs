@@ -625,9 +625,6 @@ namespace OPCDeviceService.Handshake
         {
             try
             {
-#pragma warning disable IDE0039
-                RunWorkerCompletedEventHandler runWorkerCompleted = null;
-#pragma warning restore IDE0039
                 using (BackgroundWorker backgroundWorker = new BackgroundWorker())
                 {
                     backgroundWorker.DoWork += new DoWorkEventHandler(
@@ -641,8 +638,8 @@ namespace OPCDeviceService.Handshake
                         }
                     );
 
-                    runWorkerCompleted = delegate (object send, RunWorkerCompletedEventArgs args) { backgroundWorker.Dispose(); };
-                    backgroundWorker.RunWorkerCompleted += runWorkerCompleted;
+                    backgroundWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(
+                        delegate (object send, RunWorkerCompletedEventArgs args) { backgroundWorker.Dispose(); });
 
                     backgroundWorker.RunWorkerAsync();
                 }
