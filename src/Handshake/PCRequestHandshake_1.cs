@@ -327,9 +327,9 @@ namespace OPCDeviceService.Handshake
             {
                 if (Errors.Length > 0)
                 {
-                    int[] errLog = new int[Errors.Length];
-                    Array.Copy(Errors, errLog, Errors.Length);
-                    if (errLog.Where(b => b != 0).Count() == 0)
+                    int[] errors = new int[Errors.Length];
+                    Array.Copy(Errors, errors, Errors.Length);
+                    if (errors.Where(b => b != 0).Count() == 0)
                     {
                         isWriteComplete[TransactionID + "," + ClientHandles.GetValue(0)] = true;
                         if (ClientHandles.Length > 0)
@@ -549,9 +549,9 @@ namespace OPCDeviceService.Handshake
             {
                 if (Qualities.Length > 0)
                 {
-                    int[] isSuccess = new int[Qualities.Length];
-                    Array.Copy(Qualities, isSuccess, Qualities.Length);
-                    if (isSuccess.Where(b => b != (int)ItemQuality.GOOD).Count() == 0)
+                    int[] qualities = new int[Qualities.Length];
+                    Array.Copy(Qualities, qualities, Qualities.Length);
+                    if (qualities.Where(b => b != (int)ItemQuality.GOOD).Count() == 0)
                     {
                         isReadComplete = true;
                         if (ClientHandles.Length > 0)
@@ -588,10 +588,10 @@ namespace OPCDeviceService.Handshake
                             {
                                 if (ItemValues.Length > 0)
                                 {
-                                    bool[] receivesValues = new bool[ItemValues.Length];
-                                    Array.Copy(ItemValues, receivesValues, ItemValues.Length);
+                                    bool[] completeValues = new bool[ItemValues.Length];
+                                    Array.Copy(ItemValues, completeValues, ItemValues.Length);
                                     //检查确认完成成功
-                                    if (receivesValues[0])
+                                    if (completeValues[0])
                                     {
                                         CountdownItemRead("Complete");
                                     }
