@@ -352,38 +352,38 @@ namespace OPCDeviceService.Handshake
                     {
                         if (ClientHandles.Length > 0 && ItemValues.Length > 0)
                         {
-                            int[] arrCH = new int[ClientHandles.Length];
-                            Array.Copy(ClientHandles, arrCH, ClientHandles.Length);
-                            bool[] arrIV = new bool[ItemValues.Length];
-                            Array.Copy(ItemValues, arrIV, ItemValues.Length);
-                            for (int i = 0; i < arrCH.Length; i++)
+                            int[] arrClientHandles = new int[ClientHandles.Length];
+                            Array.Copy(ClientHandles, arrClientHandles, ClientHandles.Length);
+                            bool[] arrItemValues = new bool[ItemValues.Length];
+                            Array.Copy(ItemValues, arrItemValues, ItemValues.Length);
+                            for (int i = 0; i < arrClientHandles.Length; i++)
                             {
-                                switch (arrCH[i])
+                                switch (arrClientHandles[i])
                                 {
                                     ///心跳
                                     case 1:
-                                        if (arrIV.Length > i)
+                                        if (arrItemValues.Length > i)
                                         {
                                         }
                                         break;
                                     ///初始化
                                     case 2:
-                                        if (arrIV.Length > i)
+                                        if (arrItemValues.Length > i)
                                         {
                                         }
                                         break;
                                     ///接收
                                     case 3:
-                                        if (arrIV.Length > i)
+                                        if (arrItemValues.Length > i)
                                         {
-                                            Receive = arrIV[i];
+                                            Receive = arrItemValues[i];
                                         }
                                         break;
                                     ///完成
                                     case 4:
-                                        if (arrIV.Length > i)
+                                        if (arrItemValues.Length > i)
                                         {
-                                            Complete = arrIV[i];
+                                            Complete = arrItemValues[i];
                                         }
                                         break;
                                 }
