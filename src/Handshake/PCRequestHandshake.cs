@@ -248,8 +248,6 @@ namespace OPCDeviceService.Handshake
                 {
                     try
                     {
-                        Device.Item item = SyncGroup.DeviceItem.Where(n => n.Name == TransactionName).FirstOrDefault();
-
                         switch (TransactionName)
                         {
                             case "Start":

@@ -279,7 +279,6 @@ namespace OPCDeviceService.Handshake
                 {
                     try
                     {
-                        var Item = SyncGroup.DeviceItem.Where(n => n.Name == TransactionName).FirstOrDefault();
                         switch (TransactionName)
                         {
                             case "Start":
