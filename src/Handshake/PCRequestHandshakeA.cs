@@ -317,13 +317,12 @@ namespace OPCDeviceService.Handshake
                     int Count = _Errors.Where(b => b != 0).Count();
                     if (Count == 0)//0表示全部写入成功
                     {
-                        isWriteComplete[TransactionID + "," + ClientHandles.GetValue(0)] = true;
-
                         if (ClientHandles.Length > 0)
                         {
                             int[] _ClientHandles = new int[ClientHandles.Length];
                             Array.Copy(ClientHandles, _ClientHandles, ClientHandles.Length);
                             int ClientHandle = _ClientHandles[0];
+                            isWriteComplete[TransactionID + "," + ClientHandle] = true;
                             //整个流程中出现了两条线交叉操作组（启动请求时按顺序执行，清理时随时可以启动一次）。所在判断异步写入完成时，通过TransactionID全局事务ID值决定，完成后流程比较复杂
                             if (ClientHandle == StartClientHandle && NumItems == 1)//启动完成后=>请求（清理时写两个条目，在下面返回）
                             {

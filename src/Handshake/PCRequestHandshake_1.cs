@@ -331,12 +331,12 @@ namespace OPCDeviceService.Handshake
                     Array.Copy(Errors, errors, Errors.Length);
                     if (errors.Where(b => b != 0).Count() == 0)
                     {
-                        isWriteComplete[TransactionID + "," + ClientHandles.GetValue(0)] = true;
                         if (ClientHandles.Length > 0)
                         {
                             int[] clientHandles = new int[ClientHandles.Length];
                             Array.Copy(ClientHandles, clientHandles, ClientHandles.Length);
                             int clientHandle = clientHandles[0];
+                            isWriteComplete[TransactionID + "," + clientHandle] = true;
                             //启动写命令成功回调
                             if (clientHandle == StartClientHandle && NumItems == 1)
                             {
